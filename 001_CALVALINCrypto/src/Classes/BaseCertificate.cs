@@ -62,7 +62,7 @@ namespace CALVALIN.Crypto.Classes
             return ParseCertificate(new X509Certificate2(certificate));
         }
 
-        protected bool ParseCertificate(X509Certificate2 certificate)
+        protected virtual bool ParseCertificate(X509Certificate2 certificate)
         {
             try
             {

@@ -35,7 +35,7 @@ namespace CALVALIN.Crypto.Classes
 
         public string Certificate { get; private set; }
 
-        private bool ParseCertificate(X509Certificate2 certificate)
+        protected override bool ParseCertificate(X509Certificate2 certificate)
         {
             try
             {
