@@ -139,8 +139,8 @@ static void free_ctx(struct ctx *c)
 }
 
 /* A context handed out here, or one made for the runtime's own X509 pointer (X509Certificate2.Handle),
- * with the private key that the store holds for it; *temp tells the caller to free the latter. */
-static struct ctx *ctx_of(const void *h, int *temp)
+ * with the private key that the store holds for it when withKey; *temp tells the caller to free it. */
+static struct ctx *ctx_of(const void *h, int withKey, int *temp)
 {
     struct ctx *c;
     for (c = contexts; c; c = c->next)
@@ -156,9 +156,9 @@ static struct ctx *ctx_of(const void *h, int *temp)
     OPENSSL_free(der);
     if (!x)
         return NULL;
-    struct store *s = load_store("My");
+    struct store *s = withKey ? load_store("My") : NULL;
     EVP_PKEY *key = NULL;
-    for (struct entry *e = s->first; e && !key; e = e->next)
+    for (struct entry *e = s ? s->first : NULL; e && !key; e = e->next)
         if (e->key && !X509_cmp(e->x, x))
             key = up_ref(e->key);
     free_store(s);
@@ -320,7 +320,7 @@ BOOL CertGetCertificateContextProperty(const void *h, DWORD prop, void *data, DW
     CRYPT_KEY_PROV_INFO info = { 0 };
     const void *src = id;
     int temp;
-    struct ctx *c = ctx_of(h, &temp);
+    struct ctx *c = ctx_of(h, prop == 2, &temp);
     if (!c)
         return fail(CRYPT_E_NOT_FOUND);
     if (prop == 20)                                     /* CERT_KEY_IDENTIFIER_PROP_ID */
@@ -341,7 +341,7 @@ BOOL CryptAcquireCertificatePrivateKey(const void *h, DWORD flags, void *params,
     DWORD *keySpec, BOOL *callerFree)
 {
     int temp;
-    struct ctx *c = ctx_of(h, &temp);
+    struct ctx *c = ctx_of(h, 1, &temp);
     EVP_PKEY *key = c ? up_ref(c->key) : NULL;
     if (c && temp)
         free_ctx(c);
