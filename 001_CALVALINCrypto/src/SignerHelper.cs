@@ -19,7 +19,6 @@ namespace CALVALIN.Crypto
         private const uint QueryFormatFlagBinary = 2;
         private const int AcquireSilentFlag = 64;
         private const int SignaturePinParam = 33;
-        private const int SignatureKeySpec = 2;
         private const int FindByKeyIdentifier = 983040;
         private const uint KeyIdentifierBufferSize = 128;
 
@@ -102,6 +101,9 @@ namespace CALVALIN.Crypto
             {
                 if (ptrsubjectPublicKeyInfo != IntPtr.Zero)
                     Marshal.FreeHGlobal(ptrsubjectPublicKeyInfo);
+                if (pphPublicKey != IntPtr.Zero)
+                    CryptoApi.CryptDestroyKey(pphPublicKey);
+                CryptoApi.CryptDestroyHash(phHash);
             }
             return result;
         }
@@ -296,6 +298,8 @@ namespace CALVALIN.Crypto
                     gchpCryptoapiBlob.Free();
                 if (pCrlContext != IntPtr.Zero)
                     CryptoApi.CertFreeCRLContext(pCrlContext);
+                if (phStore != IntPtr.Zero)
+                    CryptoApi.CertCloseStore(phStore, 0);
             }
             return result;
         }
@@ -332,52 +336,59 @@ namespace CALVALIN.Crypto
             }
             int dwKeySpec = 0;
             IntPtr phCryptProv = IntPtr.Zero;
-            if (!CryptoApi.CryptAcquireCertificatePrivateKey(
-                pSignerCert,
-                (!string.IsNullOrEmpty(pin)) ? AcquireSilentFlag : 0,
-                IntPtr.Zero,
-                ref phCryptProv,
-                ref dwKeySpec,
-                new byte[1]))                
-            {
-                throw new Exception("CryptAcquireCertificatePrivateKey error", new Win32Exception(Marshal.GetLastWin32Error()));
-            }
-
-            if (!String.IsNullOrEmpty(pin))
-            {                
-                byte[] ppin = System.Text.Encoding.UTF8.GetBytes(pin);
-                if (!CryptoApi.CryptSetProvParam(phCryptProv, SignaturePinParam, ppin, 0))
-                {
-                    throw new Exception("CryptSetProvParam error", new Win32Exception(Marshal.GetLastWin32Error()));
-                }
-            }
-
+            bool callerFreeProv = false;
             IntPtr hHash = IntPtr.Zero;
-            if (!CryptoApi.CryptCreateHash(phCryptProv, HashAlgorithmId, IntPtr.Zero, 0, out hHash))
+            try
             {
-                throw new Exception("CryptCreateHash error", new Win32Exception(Marshal.GetLastWin32Error()));
-            }
-            if (!CryptoApi.CryptHashData(hHash, data, data.Length, 0))
-            {
-                throw new Exception("CryptHashData error", new Win32Exception(Marshal.GetLastWin32Error()));
-            }
-            int len = 0;
-            if (!CryptoApi.CryptSignHash(hHash, SignatureKeySpec, IntPtr.Zero, 0, null, ref len))
-            {
-                throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
-            }
-            var tmplpSignature = new byte[len];
-            if (!CryptoApi.CryptSignHash(hHash, SignatureKeySpec, IntPtr.Zero, 0, tmplpSignature, ref len))
-            {
-                throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
-            }
-            var signature = new byte[len];
-            System.Array.Copy(tmplpSignature, signature, len);
+                if (!CryptoApi.CryptAcquireCertificatePrivateKey(
+                    pSignerCert,
+                    (!string.IsNullOrEmpty(pin)) ? AcquireSilentFlag : 0,
+                    IntPtr.Zero,
+                    ref phCryptProv,
+                    ref dwKeySpec,
+                    ref callerFreeProv))                
+                {
+                    throw new Exception("CryptAcquireCertificatePrivateKey error", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
 
-            
-            if (pSignerCert != IntPtr.Zero) CryptoApi.CertFreeCertificateContext(pSignerCert);
+                if (!String.IsNullOrEmpty(pin))
+                {                
+                    byte[] ppin = System.Text.Encoding.UTF8.GetBytes(pin + "\0");
+                    if (!CryptoApi.CryptSetProvParam(phCryptProv, SignaturePinParam, ppin, 0))
+                    {
+                        throw new Exception("CryptSetProvParam error", new Win32Exception(Marshal.GetLastWin32Error()));
+                    }
+                }
 
-            return signature;
+                if (!CryptoApi.CryptCreateHash(phCryptProv, HashAlgorithmId, IntPtr.Zero, 0, out hHash))
+                {
+                    throw new Exception("CryptCreateHash error", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+                if (!CryptoApi.CryptHashData(hHash, data, data.Length, 0))
+                {
+                    throw new Exception("CryptHashData error", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+                int len = 0;
+                if (!CryptoApi.CryptSignHash(hHash, dwKeySpec, IntPtr.Zero, 0, null, ref len))
+                {
+                    throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+                var tmplpSignature = new byte[len];
+                if (!CryptoApi.CryptSignHash(hHash, dwKeySpec, IntPtr.Zero, 0, tmplpSignature, ref len))
+                {
+                    throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
+                }
+                var signature = new byte[len];
+                System.Array.Copy(tmplpSignature, signature, len);
+
+                return signature;
+            }
+            finally
+            {
+                if (hHash != IntPtr.Zero) CryptoApi.CryptDestroyHash(hHash);
+                if (callerFreeProv) CryptoApi.CryptReleaseContext(phCryptProv, 0);
+                CryptoApi.CertFreeCertificateContext(pSignerCert);
+            }
         }
 
         public static X509Certificate2 FindCertificate(string findType, object findValue)

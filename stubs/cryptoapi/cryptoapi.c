@@ -1,7 +1,8 @@
 /* Stand-in for Windows CryptoAPI (crypt32 and advapi32) on Linux, on OpenSSL's libcrypto: only the
  * calls that 001_CALVALINCrypto makes. Every provider type is accepted, 32819 hashes with SHA-256, and
  * the "My" store is the folder of PKCS#12 files in which .NET's X509Store (CurrentUser, My) keeps its
- * certificates. Errors are left in errno, where .NET's Marshal.GetLastWin32Error reads them. */
+ * certificates; their keys are key-exchange keys (AT_KEYEXCHANGE), as CryptoAPI imports those of a
+ * PKCS#12 file. Errors are left in errno, where .NET's Marshal.GetLastWin32Error reads them. */
 #include <ctype.h>
 #include <dirent.h>
 #include <errno.h>
@@ -29,7 +30,7 @@ typedef struct { void *pwszContainerName, *pwszProvName; DWORD dwProvType, dwFla
     void *rgProvParam; DWORD dwKeySpec; } CRYPT_KEY_PROV_INFO;
 
 #define ENCODING 0x10001            /* X509_ASN_ENCODING | PKCS_7_ASN_ENCODING */
-#define AT_SIGNATURE 2
+#define AT_KEYEXCHANGE 1
 #define PROVIDER_TYPE 420           /* SignerHelper's PrimaryProviderType */
 #define ERROR_MORE_DATA 234
 #define NTE_BAD_ALGID 0x80090008
@@ -246,7 +247,7 @@ BOOL CryptDestroyHash(struct hash *h)
 /* The signature in OpenSSL's encoding of the key's type: PKCS#1 v1.5 for RSA. */
 BOOL CryptSignHash(struct hash *h, DWORD keySpec, const char *description, DWORD flags, unsigned char *sig, DWORD *len)
 {
-    if (keySpec != AT_SIGNATURE || !h->key)
+    if (keySpec != AT_KEYEXCHANGE || !h->key)
         return fail(NTE_NO_KEY);
     DWORD size = EVP_PKEY_get_size(h->key);
     if (!sig || *len < size)
@@ -328,7 +329,7 @@ BOOL CertGetCertificateContextProperty(const void *h, DWORD prop, void *data, DW
     else if (prop == 2 && c->key)                       /* CERT_KEY_PROV_INFO_PROP_ID */
     {
         info.dwProvType = PROVIDER_TYPE;
-        info.dwKeySpec = AT_SIGNATURE;
+        info.dwKeySpec = AT_KEYEXCHANGE;
         src = &info;
         n = sizeof info;
     }
@@ -349,7 +350,8 @@ BOOL CryptAcquireCertificatePrivateKey(const void *h, DWORD flags, void *params,
         return fail(NTE_NO_KEY);
     *ph = calloc(1, sizeof **ph);
     (*ph)->key = key;
-    *keySpec = AT_SIGNATURE;
+    *keySpec = AT_KEYEXCHANGE;
+    *callerFree = 1;
     return 1;
 }
 

@@ -29,9 +29,13 @@ namespace CALVALIN.Tests
         }
 
         [Fact]
-        public void OptionsIsTakenAsPostAndGetRootAsPingWithoutBody()
+        public void OptionsIsTakenAsPostAndGetOrOptionsWithoutLengthHasNoBody()
         {
             Assert.Equal("POST", Parse("OPTIONS /getCerts HTTP/1.1\r\nContent-Length: 0\r\n\r\n").Method);
+            Assert.Null(Parse("OPTIONS /getSigns HTTP/1.1\r\nHost: localhost\r\n\r\n").Data);
+            var certs = Parse("GET /getCerts HTTP/1.1\r\nHost: localhost\r\n\r\n");
+            Assert.Equal(SignServerRequestParser.RequestUrl.GetCerts, certs.Url);
+            Assert.Null(certs.Data);
 
             var head = "GET / HTTP/1.1\r\nHost: localhost\r\n\r\n";
             var stream = new MemoryStream(Encoding.ASCII.GetBytes(head + "rest"));

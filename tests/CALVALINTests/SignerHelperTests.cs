@@ -52,6 +52,7 @@ namespace CALVALIN.Tests
             Assert.Equal(Convert.ToBase64String(keyIdentifier.SubjectKeyIdentifierBytes.ToArray()), certificate.OpenKeyId);
             Assert.Equal(420, certificate.ProviderType);
             Assert.Equal("Test Signer", certificate.SubjectName);
+            Assert.Null(certificate.Subject.FullName);
             Assert.Equal("Test CA", certificate.IssuerName);
             Assert.Equal("123456789", certificate.IdentityCode);
             Assert.Equal(base64, certificate.Certificate);

@@ -39,7 +39,10 @@ namespace CALVALIN.Crypto.Classes
         {
             try
             {
-                base.ParseCertificate(certificate);
+                if (!base.ParseCertificate(certificate))
+                {
+                    return false;
+                }
 
                 Certificate = Convert.ToBase64String(
                     certificate.Export(X509ContentType.Cert));

@@ -24,6 +24,8 @@ namespace CALVALIN.Crypto.Classes
             try
             {
                 var str = certificate.SubjectName.Name;
+                if (str.IndexOf(SurnameIdentifier) == -1 || (str.IndexOf(NameAndPatrynomicIdentifier) == -1 &&
+                    str.IndexOf(NameAndPatrynomicIdentifier2) == -1)) return;
                 var secondIndex = str.IndexOf(SurnameIdentifier) + SurnameIdentifier.Length;
                 var secondIndex1 = str.IndexOf(",", secondIndex);
                 if(secondIndex1 == -1) secondIndex1 = str.Length;

@@ -17,7 +17,6 @@ namespace CALVALIN.CryptoAPI
         public const uint CRYPT_ASN_ENCODING = 1;
         public const int CERT_KEY_PROV_INFO_PROP_ID = 2;
         public const int CERT_KEY_IDENTIFIER_PROP_ID = 20;
-        public const uint CERT_CLOSE_STORE_FORCE_FLAG = 1;
 
         [StructLayout(LayoutKind.Sequential)]
         public struct CRYPTOAPI_BLOB
@@ -146,6 +145,9 @@ namespace CALVALIN.CryptoAPI
         public static extern bool CryptDestroyHash(IntPtr hHash);
 
         [DllImport("advapi32", SetLastError = true)]
+        public static extern bool CryptDestroyKey(IntPtr hKey);
+
+        [DllImport("advapi32", SetLastError = true)]
         public static extern bool CryptSetProvParam(IntPtr hProv, int dwParam, byte[] pbData, int dwFlags);
 
         [DllImport("advapi32", SetLastError = true)]
@@ -171,7 +173,7 @@ namespace CALVALIN.CryptoAPI
 
         [DllImport("crypt32", SetLastError = true)]
         public static extern bool CryptAcquireCertificatePrivateKey(IntPtr pCert, int dwFlags,
-            IntPtr pvParameters, ref IntPtr phCryptProv, ref int pdwKeySpec, byte[] pfCallerFreeProv);
+            IntPtr pvParameters, ref IntPtr phCryptProv, ref int pdwKeySpec, ref bool pfCallerFreeProv);
 
         [DllImport("crypt32", SetLastError = true)]
         public static extern IntPtr CertOpenSystemStore(IntPtr hProv, string szSubsystemProtocol);

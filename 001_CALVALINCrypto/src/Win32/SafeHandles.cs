@@ -87,9 +87,8 @@ namespace CALVALIN.Crypto.Win32
 
         protected override bool ReleaseHandle()
         {
-            // Forcing the close also frees every certificate context still taken from this store,
-            // so none of them may be used after this handle is released.
-            CryptoApi.CertCloseStore(handle, CryptoApi.CERT_CLOSE_STORE_FORCE_FLAG);
+            // Certificate contexts still taken from this store keep it open until they are freed.
+            CryptoApi.CertCloseStore(handle, 0);
 
             return true;
         }

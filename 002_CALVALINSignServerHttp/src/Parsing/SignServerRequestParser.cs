@@ -77,7 +77,7 @@ namespace CALVALIN.SignServer.Http.Parsing {
 			Source = null;
 			UrlStr = String.Empty;
 			ParseHeader(inputStream);
-			if (UrlStr != "/") {
+			if (UrlStr != "/" && (Items.ContainsKey("Content-Length") || !Regex.IsMatch(Header, @"^(GET|OPTIONS)\s", RegexOptions.IgnoreCase))) {
 				Data = GetSourceAsString(GetDataBytes(inputStream));
 			}
 		}
