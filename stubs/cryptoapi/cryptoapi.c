@@ -1,5 +1,5 @@
 /* Stand-in for Windows CryptoAPI (crypt32 and advapi32) on Linux, on OpenSSL's libcrypto: only the
- * calls that 001_CALVALINCrypto makes. Every provider type is accepted, 32819 hashes with SHA-256, and
+ * calls that CALVALINCrypto makes. Every provider type is accepted, 32819 hashes with SHA-256, and
  * the "My" store is the folder of PKCS#12 files in which .NET's X509Store (CurrentUser, My) keeps its
  * certificates; their keys are key-exchange keys (AT_KEYEXCHANGE), as CryptoAPI imports those of a
  * PKCS#12 file. Errors are left in errno, where .NET's Marshal.GetLastWin32Error reads them. */
