@@ -75,12 +75,11 @@ namespace CALVALIN.Crypto
                 throw new Exception("CryptHashData error", new Win32Exception(Marshal.GetLastWin32Error()));
             }
             
-            var pcert = (CryptoApi.CERT_CONTEXT)Marshal.PtrToStructure(phCert, typeof(CryptoApi.CERT_CONTEXT));
+            var certContext = (CryptoApi.CERT_CONTEXT)Marshal.PtrToStructure(phCert, typeof(CryptoApi.CERT_CONTEXT));
 
-            var infoPtr = pcert.pCertInfo;
-            var info = (CryptoApi.CERT_INFO)Marshal.PtrToStructure(infoPtr, typeof(CryptoApi.CERT_INFO));
+            var info = (CryptoApi.CERT_INFO)Marshal.PtrToStructure(certContext.pCertInfo, typeof(CryptoApi.CERT_INFO));
 
-            IntPtr pphPublicKey = IntPtr.Zero;
+            IntPtr hPublicKey = IntPtr.Zero;
             IntPtr ptrsubjectPublicKeyInfo = IntPtr.Zero;
             bool result;
             try
@@ -89,20 +88,20 @@ namespace CALVALIN.Crypto
                     Marshal.AllocHGlobal(Marshal.SizeOf(info.SubjectPublicKeyInfo));
                 Marshal.StructureToPtr(info.SubjectPublicKeyInfo, ptrsubjectPublicKeyInfo, false);
     
-                if (!CryptoApi.CryptImportPublicKeyInfo(phProv, PublicKeyEncodingType, ptrsubjectPublicKeyInfo, out pphPublicKey))
+                if (!CryptoApi.CryptImportPublicKeyInfo(phProv, PublicKeyEncodingType, ptrsubjectPublicKeyInfo, out hPublicKey))
                 {
                     throw new Exception("CryptImportPublicKeyInfo error", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
 
 
-                result = CryptoApi.CryptVerifySignature(phHash, sign, sign.Length, pphPublicKey, null, 0);
+                result = CryptoApi.CryptVerifySignature(phHash, sign, sign.Length, hPublicKey, null, 0);
             }
             finally
             {
                 if (ptrsubjectPublicKeyInfo != IntPtr.Zero)
                     Marshal.FreeHGlobal(ptrsubjectPublicKeyInfo);
-                if (pphPublicKey != IntPtr.Zero)
-                    CryptoApi.CryptDestroyKey(pphPublicKey);
+                if (hPublicKey != IntPtr.Zero)
+                    CryptoApi.CryptDestroyKey(hPublicKey);
                 CryptoApi.CryptDestroyHash(phHash);
             }
             return result;
@@ -280,13 +279,13 @@ namespace CALVALIN.Crypto
                 )
                     throw new Win32Exception(Marshal.GetLastWin32Error());
 
-                var cert =
+                var crlContext =
                     (CryptoApi.CRL_CONTEXT)
                         Marshal.PtrToStructure(pCrlContext, typeof(CryptoApi.CRL_CONTEXT));
 
                 var info =
                     (CryptoApi.CRL_INFO)
-                        Marshal.PtrToStructure(cert.pCrlInfo, typeof(CryptoApi.CRL_INFO));
+                        Marshal.PtrToStructure(crlContext.pCrlInfo, typeof(CryptoApi.CRL_INFO));
 
                 result = IsCertificateInCrl(certificate, info);
             }
@@ -373,13 +372,13 @@ namespace CALVALIN.Crypto
                 {
                     throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
-                var tmplpSignature = new byte[len];
-                if (!CryptoApi.CryptSignHash(hHash, dwKeySpec, IntPtr.Zero, 0, tmplpSignature, ref len))
+                var signatureBuffer = new byte[len];
+                if (!CryptoApi.CryptSignHash(hHash, dwKeySpec, IntPtr.Zero, 0, signatureBuffer, ref len))
                 {
                     throw new Exception("CryptSignHash error", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
                 var signature = new byte[len];
-                System.Array.Copy(tmplpSignature, signature, len);
+                System.Array.Copy(signatureBuffer, signature, len);
 
                 return signature;
             }
@@ -454,19 +453,19 @@ namespace CALVALIN.Crypto
         /// <returns>Идентификатор открытого ключа</returns>
         public static byte[] GetCertificateOpenKeyId(IntPtr handle)
         {
-            var maxStringSize = KeyIdentifierBufferSize;
+            var keyIdentifierSize = KeyIdentifierBufferSize;
 
             IntPtr ptrBuffer = IntPtr.Zero;
             try
             {
-                ptrBuffer = Marshal.AllocHGlobal((int)maxStringSize);
+                ptrBuffer = Marshal.AllocHGlobal((int)keyIdentifierSize);
                 if (CryptoApi.CertGetCertificateContextProperty(handle,
-                    CryptoApi.CERT_KEY_IDENTIFIER_PROP_ID, ptrBuffer, ref maxStringSize) == false)
+                    CryptoApi.CERT_KEY_IDENTIFIER_PROP_ID, ptrBuffer, ref keyIdentifierSize) == false)
                 {
                     throw new Exception("GetCertificateOpenKeyId error", new Win32Exception(Marshal.GetLastWin32Error()));
                 }
-                var buffer = new byte[(int)maxStringSize];
-                Marshal.Copy(ptrBuffer, buffer, 0, (int)maxStringSize);
+                var buffer = new byte[(int)keyIdentifierSize];
+                Marshal.Copy(ptrBuffer, buffer, 0, (int)keyIdentifierSize);
                 return buffer;
             }
             finally
@@ -481,8 +480,7 @@ namespace CALVALIN.Crypto
         /// </summary>
         public static int GetCertificateCspProviderType(IntPtr handle)
         {
-            var cbData = Marshal.SizeOf(typeof(CryptoApi.CRYPT_KEY_PROV_INFO));
-            var pcbData = (uint)cbData;
+            var pcbData = (uint)Marshal.SizeOf(typeof(CryptoApi.CRYPT_KEY_PROV_INFO));
             IntPtr prov = IntPtr.Zero;
             try
             {

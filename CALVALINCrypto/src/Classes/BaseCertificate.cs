@@ -91,7 +91,7 @@ namespace CALVALIN.Crypto.Classes
                     if (ext.Oid.Value == IdentityCodeExtensionOid ||
                         ext.Oid.Value == ExtendedIdentityCodeExtensionOid)
                     {
-                        IdentityCode = System.Text.Encoding.BigEndianUnicode.GetString((ext.RawData), 2, 18);
+                        IdentityCode = System.Text.Encoding.BigEndianUnicode.GetString(ext.RawData, 2, 18);
                         break;
                     }
                     else if (ext.Oid.Value == SubjectKeyIdentifierOid)

@@ -5,8 +5,8 @@ namespace CALVALIN.Crypto.Classes
 {
     public class SigPerson
     {
-        private const string NameAndPatrynomicIdentifier = "OID.2.5.4.41=";
-        private const string NameAndPatrynomicIdentifier2 = "Имя, Отчество=";
+        private const string NameAndPatronymicIdentifier = "OID.2.5.4.41=";
+        private const string LocalizedNameAndPatronymicIdentifier = "Имя, Отчество=";
         private const string SurnameIdentifier = "SN=";
 
         public SigPerson()
@@ -24,18 +24,18 @@ namespace CALVALIN.Crypto.Classes
             try
             {
                 var str = certificate.SubjectName.Name;
-                if (str.IndexOf(SurnameIdentifier) == -1 || (str.IndexOf(NameAndPatrynomicIdentifier) == -1 &&
-                    str.IndexOf(NameAndPatrynomicIdentifier2) == -1)) return;
-                var secondIndex = str.IndexOf(SurnameIdentifier) + SurnameIdentifier.Length;
-                var secondIndex1 = str.IndexOf(",", secondIndex);
-                if(secondIndex1 == -1) secondIndex1 = str.Length;
-                var lastName = str.Substring(secondIndex, secondIndex1 - secondIndex);
-                secondIndex = str.IndexOf(NameAndPatrynomicIdentifier);
-                if(secondIndex == -1) secondIndex = str.IndexOf(NameAndPatrynomicIdentifier2) + NameAndPatrynomicIdentifier2.Length;
-                else secondIndex += NameAndPatrynomicIdentifier.Length;
-                secondIndex1 = str.IndexOf(",", secondIndex); 
-                if(secondIndex1 == -1) secondIndex1 = str.Length;
-                var name = str.Substring(secondIndex, secondIndex1 - secondIndex);
+                if (str.IndexOf(SurnameIdentifier) == -1 || (str.IndexOf(NameAndPatronymicIdentifier) == -1 &&
+                    str.IndexOf(LocalizedNameAndPatronymicIdentifier) == -1)) return;
+                var startIndex = str.IndexOf(SurnameIdentifier) + SurnameIdentifier.Length;
+                var endIndex = str.IndexOf(",", startIndex);
+                if(endIndex == -1) endIndex = str.Length;
+                var lastName = str.Substring(startIndex, endIndex - startIndex);
+                startIndex = str.IndexOf(NameAndPatronymicIdentifier);
+                if(startIndex == -1) startIndex = str.IndexOf(LocalizedNameAndPatronymicIdentifier) + LocalizedNameAndPatronymicIdentifier.Length;
+                else startIndex += NameAndPatronymicIdentifier.Length;
+                endIndex = str.IndexOf(",", startIndex); 
+                if(endIndex == -1) endIndex = str.Length;
+                var name = str.Substring(startIndex, endIndex - startIndex);
                 FullName = string.Format("{0} {1}", lastName, name);
             }
             catch { }
